@@ -36,7 +36,7 @@ namespace Com.Absolute.Common.Agent.Remoting
             return Marshal.PtrToStringAnsi(NativeGetLastCallTime());
         }
 
-        [DllImport(AgentLibrary, EntryPoint = "ForceCall")]
+        [DllImport(AgentLibrary)]
         public static extern bool ForceCall();
 
         [DllImport(AgentLibrary, EntryPoint = "CheckStatus")]

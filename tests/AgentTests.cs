@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.Remoting;
 using Microsoft.Win32;
 using Xunit;
@@ -9,7 +10,6 @@ namespace Com.Absolute.Common.Agent.Remoting.Tests
 {
     public class AgentTests
     {
-        private const string AdpKey = "Software\\Absolute Software\\HP Theft Recovery";
         private const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
 
         public AgentTests()
@@ -88,7 +88,8 @@ namespace Com.Absolute.Common.Agent.Remoting.Tests
         public void IsAdpReadsTheRegistryValue()
         {
             IAgent agent = new Agent();
-            RegistryKey key = Registry.LocalMachine.CreateSubKey(AdpKey);
+            FieldInfo adpKey = typeof(Agent).GetField("AbsHpKey", BindingFlags.NonPublic | BindingFlags.Static);
+            RegistryKey key = Registry.LocalMachine.CreateSubKey((string)adpKey.GetValue(null));
             try
             {
                 Assert.False(agent.IsAdp());
