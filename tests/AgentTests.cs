@@ -4,8 +4,6 @@ using System.Runtime.Remoting;
 using Microsoft.Win32;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Com.Absolute.Common.Agent.Remoting.Tests
 {
     public class AgentTests
