@@ -18,12 +18,6 @@ namespace Example
                 return;
             }
 
-            if (command != "query" && command != "force")
-            {
-                Console.WriteLine("Usage: Example serve|query|force");
-                return;
-            }
-
             AgentRemoting.RegisterClientChannel();
             IAgent agent = new Agent();
 
