@@ -96,13 +96,14 @@ namespace Com.Absolute.Common.Agent.Remoting
                 return true;
             }
 
-            RegistryKey baseKey = Registry.LocalMachine.CreateSubKey(AbsHpKey);
+            RegistryKey baseKey = Registry.LocalMachine.OpenSubKey(AbsHpKey);
             if (baseKey == null)
             {
                 return false;
             }
 
             object val = baseKey.GetValue(AbsAdp);
+            baseKey.Dispose();
             if (val == null)
             {
                 return false;

@@ -19,8 +19,8 @@ namespace Com.Absolute.Common.Agent.Remoting
         {
             UnregisterServerChannel();
 
-            // Dynamically obtain Everyone group 
-            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            // Dynamically obtain Administrators group
+            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             NTAccount account = sid.Translate(typeof (NTAccount)) as NTAccount;
 
             Hashtable properties = new Hashtable
