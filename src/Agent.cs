@@ -51,8 +51,8 @@ namespace Com.Absolute.Common.Agent.Remoting
                     {
                         try
                         {
-                            DateTime data = DateTime.Parse(lastTime);
-                            TimeSpan ts = DateTime.Now - data;
+                            DateTime lastCall = DateTime.Parse(lastTime);
+                            TimeSpan ts = DateTime.Now - lastCall;
 
                             age = ts.Days;
                             if (age < 0)
